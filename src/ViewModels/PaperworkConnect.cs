@@ -83,7 +83,7 @@ namespace RenleVia.V5.ViewModels
         {
             try
             {
-                string url = string.Format("{0}/UserInbox/GetWorkitemsCount?clientId={1}&aWhere=2", App.global.Get("HostName", ""), this.ClientId, aWhere);
+                string url = string.Format("{0}/UserInbox/GetWorkitemsCount?clientId={1}&aWhere={2}", App.global.Get("HostName", ""), this.ClientId, aWhere);
 
                 int cnt = JsonConvert.DeserializeObject<int>(doRequest(url, 20));
                 firstTimeout = false;

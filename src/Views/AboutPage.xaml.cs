@@ -1,5 +1,4 @@
 using System;
-using RenleVia.V5.Models;
 using RenleVia.V5.Services;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using Xamarin.Forms;
 using Xamarin.Essentials;
 
-using RenleVia.V5.Models;
 using RenleVia.V5.Views;
 using RenleVia.V5.ViewModels;
 using RenleVia.V5.Controls;

@@ -11,6 +11,7 @@ namespace RenleVia.V5.Views
         {
             InitializeComponent();
             App.IsActive = false;
+            App.connect.DisConnect();
             // Replacing MainPage during construction means this page never displays.
             Application.Current.MainPage = new LoginPage();
         }
