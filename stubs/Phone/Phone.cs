@@ -63,7 +63,7 @@ namespace Phone
         DateTime nextTick;
         int fetches;
 
-        public App App { get; private set; }
+        App App { get; set; }
 
         public Page Shown { get; private set; }
 
