@@ -23,7 +23,7 @@ namespace RenleVia.V5.Services
         /// </summary>
         public async Task<MyFileData> TakePhoto(Page page)
         {
-            if (!CrossMedia.Current.IsCameraAvailable || !CrossMedia.Current.IsTakePhotoSupported)
+            if (!CrossMedia.Current.IsCameraAvailable)
             {
                 await page.DisplayAlert("Kamera", "Kamera kullanılamıyor.", "Tamam");
                 return null;

@@ -26,8 +26,6 @@ namespace Plugin.Media.Abstractions
 
         public bool IsCameraAvailable => Setting("PHONE_CAMERA_PHOTO") != null;
 
-        public bool IsTakePhotoSupported => true;
-
         public bool IsPickPhotoSupported => true;
 
         public Task<MediaFile> TakePhotoAsync(StoreCameraMediaOptions options)
