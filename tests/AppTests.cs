@@ -34,6 +34,7 @@ namespace RenleVia.V5.Tests
             WriteData(new WorkItem("ayse", "Eski iş", DateTime.Now.AddDays(-2)));
             StartServer();
             Environment.SetEnvironmentVariable("PHONE_PROPERTIES", Path.Combine(folder, "properties.json"));
+            Environment.SetEnvironmentVariable("PHONE_SECURE_STORAGE", Path.Combine(folder, "secure"));
             foreach (var setting in new[] { "PHONE_CAMERA_PHOTO", "PHONE_GALLERY_PHOTO", "PHONE_LOCATION" })
                 Environment.SetEnvironmentVariable(setting, null);
         }
@@ -135,6 +136,7 @@ namespace RenleVia.V5.Tests
         public void NextStartFillsTheFieldsAndSignsInByItself()
         {
             SignIn();
+            Assert.DoesNotContain("ayse123", File.ReadAllText(Environment.GetEnvironmentVariable("PHONE_PROPERTIES")));
             var phone = StartPhone();
             Assert.IsType<PwInbox>(phone.Shown);
             Assert.True(App.connect.Connected);

@@ -4,6 +4,7 @@ using System.Windows.Input;
 using RenleVia.V5.Services;
 using RenleVia.V5.Utils;
 
+using Xamarin.Essentials;
 using Xamarin.Forms;
 
 namespace RenleVia.V5.ViewModels
@@ -52,7 +53,8 @@ namespace RenleVia.V5.ViewModels
         {
             App.global.Set("HostName", HostName);
             App.global.Set("UserName", UserName);
-            App.global.Set("Password", Password);
+            SecureStorage.SetAsync("Password", Password);
+            Application.Current.Properties.Remove("Password");
             Application.Current.SavePropertiesAsync();
 
             App.global.firstLogin = false;

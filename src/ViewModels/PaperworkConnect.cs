@@ -26,7 +26,7 @@ namespace RenleVia.V5.ViewModels
 
         public bool Connect(string host, string loginName, string password, ref string Message)
         {
-            string url = string.Format("{0}/Account/LoginSession?loginname={1}&password={2}&platform=Mobile", host, loginName, password);
+            string url = string.Format("{0}/Account/LoginSession?loginname={1}&password={2}&platform=Mobile", host, Uri.EscapeDataString(loginName), password);
 
             string str = JsonConvert.DeserializeObject<string>(doRequest(url, 15));
             if (str.Length == 32)

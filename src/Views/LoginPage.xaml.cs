@@ -1,5 +1,6 @@
 using RenleVia.V5.ViewModels;
 using RenleVia.V5.Utils;
+using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -31,7 +32,7 @@ namespace RenleVia.V5.Views
             // empty field.
             HostName.Text = App.global.Get("HostName", "");
             UserName.Text = App.global.Get("UserName", "");
-            Password.Text = App.global.Get("Password", "");
+            Password.Text = SecureStorage.GetAsync("Password").Result ?? "";
 
             HostName.Completed += (sender, e) => {
                 UserName.Focus();
