@@ -52,11 +52,10 @@ namespace RenleVia.V5
 
 					if (MainPage is AppShell)
                     {
-                        var iToolbarItemCount = ((AppShell)MainPage).ToolbarItems.Count();
-                        var shellContent = Shell.Current?.CurrentItem?.CurrentItem;
-                        var type = ((IShellSectionController)shellContent)?.PresentedPage;
+                        var shellSection = Shell.Current?.CurrentItem?.CurrentItem;
+                        var presentedPage = ((IShellSectionController)shellSection)?.PresentedPage;
 
-                        if (type is PwInbox tabPage)
+                        if (presentedPage is PwInbox tabPage)
 						{
 							// This needs PwInbox to have at least one toolbar item, because
 							// First() throws on an empty list.
