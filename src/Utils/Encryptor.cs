@@ -53,7 +53,7 @@ namespace RenleVia.V5.Utils
             string guid,
             string repository,
             string repositoryPort,
-            DateTime validForm,
+            DateTime validFrom,
             DateTime validTo,
             int validCount,
             string ticketType,
@@ -66,7 +66,7 @@ namespace RenleVia.V5.Utils
             )
         {
             String rawToken = String.Format("{0};{1};{2};{3};{4};{5};{6};{7};{8};{9};{10};{11};{12}",
-                                              guid, repository, repositoryPort, validForm.ToString("yyyy-MM-dd HH:mm:ss"), validTo.ToString("yyyy-MM-dd HH:mm:ss"), validCount, ticketType, objectId,
+                                              guid, repository, repositoryPort, validFrom.ToString("yyyy-MM-dd HH:mm:ss"), validTo.ToString("yyyy-MM-dd HH:mm:ss"), validCount, ticketType, objectId,
                                               aclId, formName, version, objectName, SSLEnable ? "T" : "F");
 
             return Encryptor.Aes256Encrypt(rawToken, urlSafe);
